@@ -129,6 +129,20 @@ namespace SynoRel
             return new Info { Version = version, Url = url, Sha256 = hash, Size = sizeBytes };
         }
 
+        /// <summary>True only when sig is the Base64 RSA SHA-256 signature of the UTF-8 text under
+        /// PublicKey, as FetchAsync checks the update manifest.</summary>
+        internal static bool VerifySig(string text, string sig)
+        {
+            byte[] sigBytes;
+            try { sigBytes = Convert.FromBase64String(sig); } catch (FormatException) { return false; }
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+            {
+                rsa.PersistKeyInCsp = false;
+                rsa.FromXmlString(PublicKey);
+                return rsa.VerifyData(Encoding.UTF8.GetBytes(text), sigBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            }
+        }
+
         /// <summary>Download the verified build and put it in place of this executable.</summary>
         public static async Task<Result> ApplyAsync(Info info, int timeoutMs)
         {
