@@ -22,6 +22,9 @@ namespace SynoRel
         [STAThread]
         private static void Main(string[] args)
         {
+            // On the package build, WebView2's assembly rides inside the exe. GameForm's fields name
+            // its types, so the guard needs it as soon as it logs.
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveEmbedded;
             const string dataDirArg = "--data-dir=";
             string dir = args.LastOrDefault(a => a.StartsWith(dataDirArg, StringComparison.OrdinalIgnoreCase));
             DataDir = dir != null && dir.Length > dataDirArg.Length
@@ -33,8 +36,6 @@ namespace SynoRel
                 Guard.Run();
                 return;
             }
-            // On the package build, WebView2's assembly rides inside the exe.
-            AppDomain.CurrentDomain.AssemblyResolve += ResolveEmbedded;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             RunGame(LaunchOptions.Parse(args));
