@@ -114,10 +114,14 @@ namespace SynoRel.Tests
                     g.WaitWeb();
                     g.Do(f => f.Bounds = new Rectangle(60, 50, 900, 600));
                     placed = g.Get(f => f.NormalBounds);
+                    g.Do(f => f.SetFullscreen(true));
                 }
                 Assert.Contains("w=" + placed.Width, dir.Read("window.ini"));
                 using (var g = new GameRun(dir, null, "--no-update", "--no-wv"))
+                {
+                    g.Wait(() => g.Get(f => f.IsFullscreen), "fullscreen was not restored");
                     Assert.Equal(placed.Size, g.Get(f => f.NormalBounds.Size));
+                }
 
                 File.WriteAllText(dir.File("window.ini"), "x=-30000\ny=-30000\nw=900\nh=600\nmax=0\nfull=0\n");
                 using (var g = new GameRun(dir, null, "--no-update", "--no-wv"))
