@@ -108,18 +108,10 @@ namespace SynoRel
             // Only a strictly newer build is accepted; an equal or older one returns null before
             // the signature is checked.
             if (version <= Current) return null;
-            byte[] sigBytes;
-            try { sigBytes = Convert.FromBase64String(sig); } catch (FormatException) { return null; }
             // The signed text joins a fixed prefix, the three-part version and the lowercase hash
             // with newlines, e.g. "SynoRelWeb\n2.4.1\nab…\n", so changing either field breaks the
             // signature.
-            byte[] signed = Encoding.UTF8.GetBytes("SynoRelWeb\n" + version.ToString(3) + "\n" + hash + "\n");
-            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
-            {
-                rsa.PersistKeyInCsp = false;
-                rsa.FromXmlString(PublicKey);
-                if (!rsa.VerifyData(signed, sigBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) return null;
-            }
+            if (!VerifySig("SynoRelWeb\n" + version.ToString(3) + "\n" + hash + "\n", sig)) return null;
             string size;
             long sizeBytes;
             kv.TryGetValue("size", out size);
@@ -130,7 +122,8 @@ namespace SynoRel
         }
 
         /// <summary>True only when sig is the Base64 RSA SHA-256 signature of the UTF-8 text under
-        /// PublicKey, as FetchAsync checks the update manifest.</summary>
+        /// PublicKey; bad Base64 is false. The update manifest and the pinned runtime's both rest
+        /// on it.</summary>
         internal static bool VerifySig(string text, string sig)
         {
             byte[] sigBytes;
