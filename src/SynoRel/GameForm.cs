@@ -9,6 +9,7 @@ using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -452,12 +453,13 @@ namespace SynoRel
 
         private void RestartUpdated()
         {
-            // Each argument is requoted with its inner quotes removed, and --updated is appended
+            // Each argument is requoted with its inner quotes removed and its trailing backslashes
+            // doubled (so they do not escape the closing quote), and --updated is appended
             // once so the restarted process skips updating. Example: [a b, --updated] becomes "a
             // b" --updated.
             IEnumerable<string> args = (_opt.Args ?? new string[0])
                 .Where(a => !string.Equals(a, "--updated", StringComparison.OrdinalIgnoreCase))
-                .Select(a => "\"" + a.Replace("\"", "") + "\"")
+                .Select(a => "\"" + Regex.Replace(a.Replace("\"", ""), @"\\+\z", "$0$0") + "\"")
                 .Concat(new[] { "--updated" });
             try { Process.Start(new ProcessStartInfo(Application.ExecutablePath, string.Join(" ", args)) { UseShellExecute = false }); }
             catch
@@ -714,7 +716,7 @@ namespace SynoRel
             StartLog("fail 0x" + ex.HResult.ToString("X8") + " " + ex.Message + " ⇒ เปิดตัวเองใหม่รอบ " + next + "/3 (ไม่ขึ้นกล่อง)");
             IEnumerable<string> args = (_opt.Args ?? new string[0])
                 .Where(a => !a.StartsWith("--wv-retry=", StringComparison.OrdinalIgnoreCase) && !string.Equals(a, "--updated", StringComparison.OrdinalIgnoreCase))
-                .Select(a => "\"" + a.Replace("\"", "") + "\"")
+                .Select(a => "\"" + Regex.Replace(a.Replace("\"", ""), @"\\+\z", "$0$0") + "\"")
                 .Concat(new[] { "--updated", "--wv-retry=" + next });
             try
             {
@@ -1946,7 +1948,7 @@ namespace SynoRel
                 .Where(a => !a.StartsWith("--wd-resume=", StringComparison.OrdinalIgnoreCase) &&
                             !a.StartsWith("--wv-retry=", StringComparison.OrdinalIgnoreCase) &&
                             !string.Equals(a, "--updated", StringComparison.OrdinalIgnoreCase))
-                .Select(a => "\"" + a.Replace("\"", "") + "\"")
+                .Select(a => "\"" + Regex.Replace(a.Replace("\"", ""), @"\\+\z", "$0$0") + "\"")
                 .ToList();
             args.Add("--updated");
             string id = Guid.NewGuid().ToString("N");

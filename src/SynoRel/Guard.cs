@@ -7,6 +7,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -101,14 +102,17 @@ namespace SynoRel
                 if (File.Exists(target)) File.Replace(tmp, target, null);
                 else File.Move(tmp, target);
                 _resLast = marks;
+                // EndClean may have deleted the file while it was written here. Its flag is set
+                // before its delete, so this check then removes the file it missed.
+                if (_ended) File.Delete(target);
             }
             catch (Exception) { }
         }
 
         internal static void EndClean()
         {
-            // The flag is set before the delete so that a SaveResume call on another thread cannot
-            // recreate the file afterwards.
+            // The flag is set before the delete, so a SaveResume call on another thread either
+            // stops before writing or deletes its file again afterwards.
             _ended = true;
             try
             {
@@ -299,14 +303,15 @@ namespace SynoRel
             catch (Exception ex) { GameForm.StartLog("ตัวคุม: เขียนป้ายไม่ได้ " + ex.GetType().Name); return; }
 
             // Earlier control flags are stripped and fresh ones appended, so they do not pile up
-            // across relaunches. Quotes are removed so each argument stays one quoted token.
+            // across relaunches. Quotes are removed and trailing backslashes doubled, so each
+            // argument stays one quoted token and C:\dir\ does not escape its closing quote.
             string joined = string.Join(" ", args
                 .Where(a => !a.StartsWith("--wd-resume=", StringComparison.OrdinalIgnoreCase)
                          && !a.StartsWith("--wv-retry=", StringComparison.OrdinalIgnoreCase)
                          && !string.Equals(a, "--updated", StringComparison.OrdinalIgnoreCase)
                          && !string.Equals(a, "--wd-guard", StringComparison.OrdinalIgnoreCase)
                          && !string.Equals(a, "--guard", StringComparison.OrdinalIgnoreCase))
-                .Select(a => "\"" + a.Replace("\"", "") + "\"")
+                .Select(a => "\"" + Regex.Replace(a.Replace("\"", ""), @"\\+\z", "$0$0") + "\"")
                 .Concat(new[] { "--updated", "--wd-guard", "--wd-resume=" + token }));
             try
             {

@@ -115,7 +115,7 @@ namespace SynoRel.Tests
             {
                 string session = Directory.CreateDirectory(dir.File("session")).FullName;
                 long now = SysInfo.NowMs();
-                string args = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("--url=http://127.0.0.1:1/"));
+                string args = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("--url=http://127.0.0.1:1/\0--data-dir=C:\\Games\\SynoRel\\"));
                 // Three windows of the same game, dead, that left the same resume mark.
                 foreach (int pid in new[] { 999991, 999992, 999993 })
                 {
@@ -134,6 +134,8 @@ namespace SynoRel.Tests
                 Assert.Equal(2, Directory.GetFiles(session, "*.wd").Length);
                 Assert.StartsWith("\"sil\":0,\"do\":\"g\"", File.ReadAllText(Directory.GetFiles(session, "*.wd")[0]));
                 Assert.Contains("เปิดกลับไปถี่แล้ว (ตัวนี้ 2", dir.Log);
+                // A saved argument that ends with a backslash keeps its closing quote.
+                Assert.DoesNotContain("เปิดหน้าต่างกลับไม่ได้", dir.Log);
             }
         }
 
