@@ -1187,7 +1187,7 @@ namespace SynoRel
             bool bad = raw == "none" || raw == "null" || raw.StartsWith("err", StringComparison.Ordinal) ||
                 raw.IndexOf("SwiftShader", StringComparison.OrdinalIgnoreCase) >= 0;
             _renderer = raw;
-            GpuMode.State ms = GpuMode.Read();
+            GpuMode.State st = GpuMode.Read();
             string text;
             // Angle codes sent to the page: d3d11r is d3d11 with auto off, d3d11p is d3d11 with
             // on12 wanted for the next start, and d3d11 is the plain mode. on12a is on12 chosen
@@ -1195,12 +1195,12 @@ namespace SynoRel
             // it could not draw.
             if (!_on12)
             {
-                text = ms.Auto == "off" ? "d3d11r" : (ms.On12 ? "d3d11p" : "d3d11");
+                text = st.Auto == "off" ? "d3d11r" : (st.On12 ? "d3d11p" : "d3d11");
             }
             else
             {
                 text = raw.IndexOf("11on12", StringComparison.OrdinalIgnoreCase) >= 0
-                    ? (ms.Auto == "on12" ? "on12a" : "on12")
+                    ? (st.Auto == "on12" ? "on12a" : "on12")
                     : (bad ? "on12-bad" : "on12?");
             }
             _angleText = text;
@@ -1250,37 +1250,37 @@ namespace SynoRel
                 {
                     // on12 set by hand (Auto is not "on12") is never reverted automatically.
                     if (st.Auto != "on12") return;
-                    DateTime ft = st.AutoAt > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(st.AutoAt).LocalDateTime : DateTime.MinValue;
-                    if (ft > since) since = ft;
+                    DateTime switchedAt = st.AutoAt > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(st.AutoAt).LocalDateTime : DateTime.MinValue;
+                    if (switchedAt > since) since = switchedAt;
                     // Only on12 crashes since the automatic switch are counted, within the 72 h
                     // window.
-                    int ond = ev.Count(delegate(GpuCrashLog.Ev e) { return e.On12 && e.At >= since; });
+                    int on12Crashes = ev.Count(delegate(GpuCrashLog.Ev e) { return e.On12 && e.At >= since; });
                     // on12 is reverted once it has crashed at least as often as d3d11 did before
                     // the switch, and never for fewer than 2 crashes. Example: switched after 3
                     // d3d11 crashes, so reverted at 3 on12 crashes.
                     int limit = Math.Max(2, st.AutoBefore);
-                    if (ond >= limit)
+                    if (on12Crashes >= limit)
                     {
-                        GpuMode.Set(false, "auto-revert on12 ล่ม " + ond + " ครั้ง (ก่อนเปลี่ยน " + st.AutoBefore + ")", "off", 0, 0);
-                        StartLog("GpuAuto(" + why + "): D3D11on12 ล่ม " + ond + " ครั้ง ไม่น้อยกว่าเดิม (" + st.AutoBefore + ") ⇒ กลับโหมดปกติ (มีผลรอบเปิดเกมใหม่ทุกจอ) ไม่ลองอีก");
+                        GpuMode.Set(false, "auto-revert on12 ล่ม " + on12Crashes + " ครั้ง (ก่อนเปลี่ยน " + st.AutoBefore + ")", "off", 0, 0);
+                        StartLog("GpuAuto(" + why + "): D3D11on12 ล่ม " + on12Crashes + " ครั้ง ไม่น้อยกว่าเดิม (" + st.AutoBefore + ") ⇒ กลับโหมดปกติ (มีผลรอบเปิดเกมใหม่ทุกจอ) ไม่ลองอีก");
                     }
                     return;
                 }
                 // "off" is permanent. This is set by a failed probe, an on12 revert or a create
                 // failure, and automatic switching is never tried again.
                 if (st.Auto == "off") return;
-                int none = ev.Count(delegate(GpuCrashLog.Ev e) { return !e.On12 && e.At >= since; });
+                int d3d11Crashes = ev.Count(delegate(GpuCrashLog.Ev e) { return !e.On12 && e.At >= since; });
                 // Switching to on12 takes at least two d3d11 crashes in 72 h, followed by a
                 // separate passing probe.
-                if (none < 2) return;
+                if (d3d11Crashes < 2) return;
                 string probe = await ProbeOn12Separate();
                 bool ok = probe.IndexOf("11on12", StringComparison.OrdinalIgnoreCase) >= 0 &&
                           probe.IndexOf("SwiftShader", StringComparison.OrdinalIgnoreCase) < 0;
                 if (ok)
                 {
-                    GpuMode.Set(true, "auto d3d11 ล่ม " + none + " ครั้งใน " + GaWindowHours + " ชม.",
-                        "on12", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), none);
-                    StartLog("GpuAuto(" + why + "): โหมดปกติล่ม " + none + " ครั้งใน " + GaWindowHours + " ชม. · ทดสอบแยกผ่าน (" + probe + ") ⇒ เปิด D3D11on12 ให้ (มีผลรอบเปิดเกมใหม่ทุกจอ)");
+                    GpuMode.Set(true, "auto d3d11 ล่ม " + d3d11Crashes + " ครั้งใน " + GaWindowHours + " ชม.",
+                        "on12", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), d3d11Crashes);
+                    StartLog("GpuAuto(" + why + "): โหมดปกติล่ม " + d3d11Crashes + " ครั้งใน " + GaWindowHours + " ชม. · ทดสอบแยกผ่าน (" + probe + ") ⇒ เปิด D3D11on12 ให้ (มีผลรอบเปิดเกมใหม่ทุกจอ)");
                 }
                 else
                 {
@@ -1603,7 +1603,7 @@ namespace SynoRel
             _wdRenderPid = 0; _wdGpuPid = 0;
             // The timers are refreshed here, so the gap while the controller is created is not
             // counted as silence.
-            _wdArmedKeep();
+            WdArmedKeep();
             // WdSec 0 disables the watchdog. The thread is started only once per form and keeps
             // running across webview recreates.
             if (_wdThread == null && _opt.WdSec > 0)
@@ -1652,7 +1652,7 @@ namespace SynoRel
             // The marks from the last ping are kept for the next page. If no ping has produced
             // any, the pending ones are carried over.
             _wdRestore = _wdMarks ?? _wdRestore;
-            _wdArmedKeep();
+            WdArmedKeep();
         }
 
         /// <summary>
@@ -1660,7 +1660,7 @@ namespace SynoRel
         /// WdCheck treats any pong newer than _wdStageAt as "the page came back", so touching the
         /// pong here would end the recovery before the page had actually answered.
         /// </summary>
-        private void _wdArmedKeep()
+        private void WdArmedKeep()
         {
             if (_wdStage == 0) Interlocked.Exchange(ref _wdLastPong, WdNow);
             else Interlocked.Exchange(ref _wdStageNote, WdNow);
@@ -1806,7 +1806,7 @@ namespace SynoRel
             long pong = Interlocked.Read(ref _wdLastPong);
             long silent = now - pong;
             // Recovery is detected by a pong stamped after the last action. Only a real page
-            // answer moves _wdLastPong past _wdStageAt, because _wdArmedKeep leaves it alone while
+            // answer moves _wdLastPong past _wdStageAt, because WdArmedKeep leaves it alone while
             // a stage is active.
             if (_wdStage > 0 && pong > _wdStageAt)
             {
@@ -2024,20 +2024,20 @@ namespace SynoRel
             Task.Run(delegate { WdSend("exe-wd", "\"ok\":2,\"rl\":1," + info); });
         }
 
-        private void WdSend(string ending, string more)
+        private void WdSend(string kind, string more)
         {
             // This is called from the watchdog thread as well as the UI thread and from GpuSys
             // callbacks, so it touches no UI state.
             long free; int load;
             free = GpuMem.FreeRamMb(out load);
-            string head = "{\"k\":\"" + ending + "\"," + more +
+            string head = "{\"k\":\"" + kind + "\"," + more +
                 ",\"up\":" + (SysInfo.UpMs() / 60000) + ",\"b\":" + SysInfo.BootId() +
                 ",\"fr\":" + free + ",\"ld\":" + load + ",\"mb\":";
             string tail = GpuSys.MbNow();
             // The report is capped at about 3500 chars. If head and the mb part together exceed
             // that, the mb part is replaced with its reduced form.
             if (head.Length + tail.Length > 3500) tail = GpuSys.MbDropSx(tail);
-            WdReport.Send(_opt.Url, ending, WdSession.Started, SysInfo.NowMs(), head + tail + "}");
+            WdReport.Send(_opt.Url, kind, WdSession.Started, SysInfo.NowMs(), head + tail + "}");
         }
 
         private void WdNoteUnresponsive()

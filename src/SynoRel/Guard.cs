@@ -181,7 +181,7 @@ namespace SynoRel
 
         private static int Tick(long now)
         {
-            int dead = 0;
+            int live = 0;
             string[] cards;
             try { cards = Directory.Exists(Dir) ? Directory.GetFiles(Dir, "*.txt") : new string[0]; }
             catch (Exception) { return 1; }
@@ -195,12 +195,12 @@ namespace SynoRel
                 string[] p;
                 long L(int n) { long t; return long.TryParse(p[n], NumberStyles.Integer, CultureInfo.InvariantCulture, out t) ? t : 0; }
                 try { p = WdSession.ReadShared(txt).Trim().Split(' '); }
-                catch (Exception) { dead++; continue; }
+                catch (Exception) { live++; continue; }
                 // Lines that do not start with "v1" or have fewer than 9 space-separated fields
                 // are ignored. L returns 0 for a field that does not parse.
                 if (p.Length < 9 || p[0] != "v1") continue;
 
-                if (WdSession.StillRunning(txt, L(2))) { dead++; _seenDead.Remove(pid); continue; }
+                if (WdSession.StillRunning(txt, L(2))) { live++; _seenDead.Remove(pid); continue; }
                 if (_done.Contains(pid)) continue;
 
                 string res = Path.Combine(Dir, pid + ".res");
@@ -224,7 +224,7 @@ namespace SynoRel
             foreach (string k in _seenDead.Keys.Where(k => !present.Contains(k)).ToList()) _seenDead.Remove(k);
             CleanStale(present);
 
-            return dead;
+            return live;
         }
 
         private static long _cleanAt;
@@ -251,34 +251,34 @@ namespace SynoRel
 
         private static void Relaunch(string pid, string res, long lastStamp)
         {
-            string[] pairs;
+            string[] lines;
             string mark;
             try
             {
-                pairs = File.ReadAllText(res, Encoding.UTF8).Split('\n');
+                lines = File.ReadAllText(res, Encoding.UTF8).Split('\n');
                 // The file is deleted before anything else, so a resume file is consumed only
                 // once.
                 File.Delete(res);
             }
             catch (Exception ex) { GameForm.StartLog("ตัวคุม: อ่านป้ายของ pid " + pid + " ไม่ได้ " + ex.GetType().Name); return; }
-            if (pairs.Length < 3 || pairs[0] != "r1" || pairs[2].Length < 2) return;
+            if (lines.Length < 3 || lines[0] != "r1" || lines[2].Length < 2) return;
 
             string[] args;
             try
             {
-                string raw = Encoding.UTF8.GetString(Convert.FromBase64String(pairs[1]));
+                string raw = Encoding.UTF8.GetString(Convert.FromBase64String(lines[1]));
                 args = raw.Length == 0 ? new string[0] : raw.Split('\0');
             }
             catch (Exception) { args = new string[0]; }
-            mark = pairs[2];
+            mark = lines[2];
 
-            var now2 = DateTime.UtcNow;
-            _all.RemoveAll(x => now2 - x > TimeSpan.FromHours(1));
+            var now = DateTime.UtcNow;
+            _all.RemoveAll(x => now - x > TimeSpan.FromHours(1));
             string key = MarkKey(mark);
             List<DateTime> ours;
             if (!_byMark.TryGetValue(key, out ours)) _byMark[key] = ours = new List<DateTime>();
-            ours.RemoveAll(x => now2 - x > TimeSpan.FromMinutes(10));
-            int global = _all.Count(x => now2 - x <= TimeSpan.FromMinutes(10));
+            ours.RemoveAll(x => now - x > TimeSpan.FromMinutes(10));
+            int global = _all.Count(x => now - x <= TimeSpan.FromMinutes(10));
 
             // Limits are 2 per mark in 10 minutes, 4 overall in 10 minutes, and 8 in an hour.
             // Times are recorded before the launch, so a failed launch still counts.
@@ -287,8 +287,8 @@ namespace SynoRel
                 GameForm.StartLog("ตัวคุม: หน้าต่าง pid " + pid + " ดับ แต่เปิดกลับไปถี่แล้ว (ตัวนี้ " + ours.Count + " · 10 นาที " + global + " · ชม. " + _all.Count + ") ⇒ ไม่เปิด");
                 return;
             }
-            ours.Add(now2);
-            _all.Add(now2);
+            ours.Add(now);
+            _all.Add(now);
 
             string token = Guid.NewGuid().ToString("N");
             // Age is in seconds and clamped at 0 if the stamp is in the future.
@@ -297,7 +297,7 @@ namespace SynoRel
             {
                 File.WriteAllText(Path.Combine(Dir, token + ".mark"), mark, new UTF8Encoding(false));
                 File.WriteAllText(Path.Combine(Dir, token + ".wd"),
-                    "\"sil\":0,\"do\":\"g\",\"unr\":0,\"gp\":" + (int.TryParse(pid, out int ip) ? ip : 0) + ",\"gs\":" + age,
+                    "\"sil\":0,\"do\":\"g\",\"unr\":0,\"gp\":" + (int.TryParse(pid, out int id) ? id : 0) + ",\"gs\":" + age,
                     new UTF8Encoding(false));
             }
             catch (Exception ex) { GameForm.StartLog("ตัวคุม: เขียนป้ายไม่ได้ " + ex.GetType().Name); return; }

@@ -19,6 +19,6 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// The rule version passed in is kept in Version; the attribute is allowed once per module.
         /// </summary>
-        public RefSafetyRulesAttribute(int a) { this.Version = a; }
+        public RefSafetyRulesAttribute(int version) { this.Version = version; }
     }
 }
