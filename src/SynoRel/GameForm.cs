@@ -706,7 +706,6 @@ namespace SynoRel
             bool ready = WvPin.IsReady(plan.Need.Ver) || (install.IsCompleted && !install.IsFaulted && install.Result);
             StartLog("WebView2 ที่ล็อกรุ่น " + plan.Need.Ver + ": รอก่อนเข้าเกม " + sw.ElapsedMilliseconds + " ms ⇒ " +
                 (ready ? "พร้อมใช้รอบนี้เลย" : install.IsCompleted ? "ไม่สำเร็จ ใช้ของ Windows ไปก่อน" : why + " ⇒ เข้าเกมด้วยของ Windows โหลดต่อเบื้องหลัง"));
-            if (ready) WvPin.Throttle = true;
             HideStatus();
         }
 
@@ -1633,7 +1632,6 @@ namespace SynoRel
             string id = await web.AddScriptToExecuteOnDocumentCreatedAsync(
                 "if(window.top===window&&location.hostname==='" + JsStr(_opt.Url.Host) + "'){try{var o=" + p +
                 ";for(var k in o)if(!sessionStorage.getItem(k))sessionStorage.setItem(k,o[k])}catch(e){}}");
-            var ask = id;
             EventHandler<CoreWebView2NavigationCompletedEventArgs> done = null;
             // The injected script is removed after the first successful navigation, so later
             // reloads do not re-apply stale marks.
@@ -1641,7 +1639,7 @@ namespace SynoRel
             {
                 if (!e.IsSuccess) return;
                 web.NavigationCompleted -= done;
-                try { web.RemoveScriptToExecuteOnDocumentCreated(ask); } catch { }
+                try { web.RemoveScriptToExecuteOnDocumentCreated(id); } catch { }
             };
             web.NavigationCompleted += done;
             StartLog("ใส่ป้ายกลับเข้าเกมคืนให้หน้าใหม่");
@@ -2028,8 +2026,8 @@ namespace SynoRel
         {
             // This is called from the watchdog thread as well as the UI thread and from GpuSys
             // callbacks, so it touches no UI state.
-            long free; int load;
-            free = GpuMem.FreeRamMb(out load);
+            int load;
+            long free = GpuMem.FreeRamMb(out load);
             string head = "{\"k\":\"" + kind + "\"," + more +
                 ",\"up\":" + (SysInfo.UpMs() / 60000) + ",\"b\":" + SysInfo.BootId() +
                 ",\"fr\":" + free + ",\"ld\":" + load + ",\"mb\":";
